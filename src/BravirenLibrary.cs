@@ -104,11 +104,12 @@ namespace Braviren
         }
 
         /// <summary>
-        /// Folds the three accented letters to plain ones so search text and query compare alike.
+        /// Lowercases and folds the three accented letters to plain ones so search text and query
+        /// compare alike.
         /// </summary>
         private static string DecodeString(string str)
         {
-            str = Regex.Unescape(str);
+            str = Regex.Unescape(str).ToLower();
             str = str.Replace('č', 'c');
             str = str.Replace('š', 's');
             str = str.Replace('ž', 'z');
@@ -187,15 +188,13 @@ namespace Braviren
                 // Stops early once every word has matched.
                 for (int j = 0; j < checkProps.Length && queryMatches.Count < queryWords.Count; j++)
                 {
-                    string val = checkProps[j].ToObject<string>();
+                    string val = checkProps[j]?.ToObject<string>();
                     if (val != null && val.Contains("\\"))
                         Debugger.Break();
                     // A missing property gives no words and is skipped.
                     if (val == null)
                         continue;
                     val = DecodeString(val);
-                    // Only the stop text is lowercased, so a query word needs to be lowercase to
-                    // match.
                     val = val.ToLower();
 
                     for (int k = 0; k < queryWords.Count; k++)
@@ -326,6 +325,9 @@ namespace Braviren
                 HtmlDocument doc = new HtmlDocument();
                 doc.LoadHtml(strHtml);
                 HtmlNode table = doc.DocumentNode.Element("table");
+                // An empty closing heading row stores the last line and its last direction, as the
+                // next line's heading row does for the others.
+                table.AppendChild(HtmlNode.CreateNode("<tr><td colspan=\"2\"><h4></h4></td></tr>"));
 
                 int rowIndex = 0;
                 JObject jline = null;

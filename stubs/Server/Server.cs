@@ -114,11 +114,12 @@ namespace Braviren.Server
                 {
                     List<string> times = new List<string>();
                     JsonArray stop = direction["stops"].AsArray().FirstOrDefault(s => (int)s[0] == stopId)?.AsArray();
-                    for (int i = 0; stop != null && i < direction["departures"][DayType()].AsArray().Count; i++)
-                    {
-                        int minutes = (int)TimeSpan.Parse((string)direction["departures"][DayType()][i]).TotalMinutes + (int)stop[1];
-                        times.Add(minutes / 60 + ":" + (minutes % 60).ToString("00"));
-                    }
+                    if (stop != null)
+                        foreach (JsonNode departure in direction["departures"][DayType()].AsArray())
+                        {
+                            int minutes = (int)TimeSpan.Parse((string)departure).TotalMinutes + (int)stop[1];
+                            times.Add(minutes / 60 + ":" + (minutes % 60).ToString("00"));
+                        }
                     html.Append("<tr><th>" + direction["name"] + "</th><td>" + (times.Count > 0 ? string.Join(", ", times) : "-") + "</td></tr>\n");
                 }
             }

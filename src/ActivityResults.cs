@@ -1,4 +1,5 @@
 using System;
+using System.Threading.Tasks;
 
 using Android.App;
 using Android.OS;
@@ -67,9 +68,10 @@ namespace Braviren
             listResults.SetAdapter(adapter);
         }
 
-        private void BtnDownloadInfo_Click(object sender, EventArgs e)
+        private async void BtnDownloadInfo_Click(object sender, EventArgs e)
         {
-            string info = BravirenLibrary.DownloadBusStopInfo(features, stopIndex);
+            // The download runs off the main thread; the merge and the save run back on it.
+            string info = await Task.Run(() => BravirenLibrary.DownloadBusStopInfo(features, stopIndex));
             JArray days = (features[stopIndex]["days"] as JArray);
             // An empty download adds nothing, but the stop list is still saved again.
             BravirenLibrary.AppendDownloadedBusStopInfo(days, info);

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Threading.Tasks;
 
 using Android.App;
 using Android.OS;
@@ -22,7 +23,7 @@ namespace Braviren
         JArray features;
         List<BravirenLibrary.BusStop> stops;
 
-        protected override void OnCreate(Bundle savedInstanceState)
+        protected override async void OnCreate(Bundle savedInstanceState)
         {
             base.OnCreate(savedInstanceState);
 
@@ -35,12 +36,17 @@ namespace Braviren
             listStops.ItemLongClick += ListStops_ItemLongClick;
 
             // A failed download gives an empty list, which is not saved, so the next start tries
-            // again.
+            // again. The download runs off the main thread, and the list shows its stops once it
+            // has arrived.
             if (GetString(Application, "stops") == null)
             {
-                JArray downloaded = BravirenLibrary.ParseDownloadedBusStops(BravirenLibrary.DownloadBusStops());
+                JArray downloaded = await Task.Run(() => BravirenLibrary.ParseDownloadedBusStops(BravirenLibrary.DownloadBusStops()));
                 if (downloaded.Count > 0)
+                {
                     SaveString(Application, "stops", downloaded.ToString());
+                    features = downloaded;
+                    ShowStops();
+                }
             }
         }
 

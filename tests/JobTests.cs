@@ -30,6 +30,27 @@ namespace Braviren.Tests
             WebRequest.DefaultWebProxy = up;
         }
 
+        /// <summary>
+        /// The stand-in server as a proxy that notes the thread that asks for it.
+        /// </summary>
+        class ThreadProxy : IWebProxy
+        {
+            public int Thread;
+
+            public ICredentials Credentials { get; set; }
+
+            public Uri GetProxy(Uri destination)
+            {
+                Thread = Environment.CurrentManagedThreadId;
+                return up.Address;
+            }
+
+            public bool IsBypassed(Uri host)
+            {
+                return false;
+            }
+        }
+
         static string Saved()
         {
             return MainActivity.GetString(new Application(), "stops");
@@ -48,8 +69,10 @@ namespace Braviren.Tests
             Assert.DoesNotContain("0: ", Device.Act("type txtSearch a"));
             Assert.Null(Saved());
 
-            WebRequest.DefaultWebProxy = up;
+            ThreadProxy proxy = new ThreadProxy();
+            WebRequest.DefaultWebProxy = proxy;
             Launch();
+            Assert.NotEqual(Environment.CurrentManagedThreadId, proxy.Thread);
             Assert.Equal(6, JArray.Parse(Saved()).Count);
             Assert.Contains("  0: Tabor [3,6,Ž1]", Device.Act("type txtSearch tabor"));
         }
@@ -112,7 +135,10 @@ namespace Braviren.Tests
             Launch();
             Device.Act("type txtSearch tabor");
             Device.Act("tap listStops 0");
+            ThreadProxy proxy = new ThreadProxy();
+            WebRequest.DefaultWebProxy = proxy;
             Assert.Contains("  Bus Line Ž1\n", Device.Act("click btnDownload"));
+            Assert.NotEqual(Environment.CurrentManagedThreadId, proxy.Thread);
             string first = Saved();
             JArray features = JArray.Parse(first);
             JToken lines = features[BravirenLibrary.GetBusStopIndex(features, 102)]["days"][BravirenLibrary.GetDayTypeIndex()];

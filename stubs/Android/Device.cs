@@ -1,14 +1,17 @@
 // A plain stand-in for an Android device, in text: it loads the app's assembly, starts the
 // activity marked MainLauncher and takes one action a line from standard input (type ID TEXT,
 // click ID, tap ID POS, hold ID POS, back, quit), printing the screen of the top activity after
-// each.
+// each. Work that the app posts to its main thread, such as what follows an await, runs before the
+// screen is printed, once every async void handler has finished.
 using System;
 using System.IO;
 using System.Linq;
 using System.Text;
 using System.Reflection;
+using System.Threading;
 using System.Collections.Generic;
 using System.Runtime.Loader;
+using System.Collections.Concurrent;
 
 using Android.App;
 using Android.Content;
@@ -22,6 +25,7 @@ namespace Android
         internal static Assembly App;
         internal static readonly List<string> Toasts = new List<string>();
         static readonly List<Activity> activities = new List<Activity>();
+        static readonly Looper looper = new Looper();
 
         public static void Main(string[] args)
         {
@@ -65,6 +69,7 @@ namespace Android
         /// </summary>
         public static void Start(Intent intent)
         {
+            SynchronizationContext.SetSynchronizationContext(looper);
             App = intent.Type.Assembly;
             Activity activity = (Activity)Activator.CreateInstance(intent.Type);
             activity.Intent = intent;
@@ -85,6 +90,7 @@ namespace Android
         /// </summary>
         public static string Act(string line)
         {
+            SynchronizationContext.SetSynchronizationContext(looper);
             string[] words = line.Split(' ', 3);
             Activity top = activities[activities.Count - 1];
             View view = words.Length > 1 ? top.FindViewById<View>(ResourceValue("Id", words[1])) : null;
@@ -115,6 +121,7 @@ namespace Android
         /// </summary>
         public static string Screen()
         {
+            looper.Loop();
             StringBuilder sb = new StringBuilder();
             if (activities.Count > 0)
             {
@@ -178,6 +185,39 @@ namespace Android
         internal static string ResourceName(string kind, int value)
         {
             return ResourceFields(kind).First(f => (int)f.GetValue(null) == value).Name;
+        }
+    }
+
+    /// <summary>
+    /// The device's main thread: work posted to it waits in a queue until Loop runs it.
+    /// </summary>
+    class Looper : SynchronizationContext
+    {
+        readonly BlockingCollection<Action> queue = new BlockingCollection<Action>();
+        int running;
+
+        public override void Post(SendOrPostCallback d, object state)
+        {
+            queue.Add(() => d(state));
+        }
+
+        public override void OperationStarted()
+        {
+            Interlocked.Increment(ref running);
+        }
+
+        public override void OperationCompleted()
+        {
+            Interlocked.Decrement(ref running);
+        }
+
+        /// <summary>
+        /// Runs the queued work until none is left and no async void handler is still running.
+        /// </summary>
+        public void Loop()
+        {
+            while (running > 0 || queue.Count > 0)
+                queue.Take()();
         }
     }
 }

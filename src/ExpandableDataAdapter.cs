@@ -30,8 +30,7 @@ namespace Braviren
             View view = convertView;
             if (view == null)
             {
-                var service = Context.GetSystemService("layout_inflater");
-                var inflater = service as LayoutInflater;
+                var inflater = Context.GetSystemService(Android.Content.Context.LayoutInflaterService) as LayoutInflater;
                 view = inflater.Inflate(Resource.Layout.line_list_item, null);
             }
 
@@ -44,8 +43,7 @@ namespace Braviren
             View view = convertView;
             if (view == null)
             {
-                var service = Context.GetSystemService("layout_inflater");
-                var inflater = service as LayoutInflater;
+                var inflater = Context.GetSystemService(Android.Content.Context.LayoutInflaterService) as LayoutInflater;
                 view = inflater.Inflate(Resource.Layout.line_details_item, null);
             }
 

@@ -122,6 +122,8 @@ namespace Android.Content
 
     public class Context : Java.Lang.Object
     {
+        public const string LayoutInflaterService = "layout_inflater";
+
         public ISharedPreferences GetSharedPreferences(string name, FileCreationMode mode)
         {
             return new SharedPreferences(name);
@@ -129,7 +131,7 @@ namespace Android.Content
 
         public Java.Lang.Object GetSystemService(string name)
         {
-            return name == "layout_inflater" ? new LayoutInflater() : null;
+            return name == LayoutInflaterService ? new LayoutInflater() : null;
         }
 
         public void StartActivity(Intent intent)

@@ -234,8 +234,8 @@ namespace Braviren
         /// </summary>
         public static bool IsFavouriteBusStop(JArray features, int stopIndex)
         {
-            JObject jstop = features[stopIndex]["properties"] as JObject;
-            return jstop.ContainsKey("favourite") && jstop["favourite"].ToObject<bool>();
+            JObject jprop = features[stopIndex]["properties"] as JObject;
+            return jprop.ContainsKey("favourite") && jprop["favourite"].ToObject<bool>();
         }
 
         /// <summary>
@@ -403,8 +403,8 @@ namespace Braviren
                                                 bool busInsertSuccessful = false;
                                                 for (int k = 0; k < jlines.Count; k++)
                                                 {
-                                                    int busIndex2 = GetBusLineIndexByName(jlines[k]["name"].ToObject<string>());
-                                                    if (busIndex < busIndex2)
+                                                    int storedBusIndex = GetBusLineIndexByName(jlines[k]["name"].ToObject<string>());
+                                                    if (busIndex < storedBusIndex)
                                                     {
                                                         jlines.Insert(k, jline);
                                                         busInsertSuccessful = true;
